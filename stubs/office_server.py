@@ -1,4 +1,4 @@
-"""Stand-in for the city's office server (a game's server): keeps the records in memory, answers ../shared/api.md."""
+"""Stand-in for the city's office server (a game's server): records in memory, answers as ../shared/api.md says."""
 import itertools
 import json
 from http.server import BaseHTTPRequestHandler, HTTPServer
@@ -12,9 +12,9 @@ class Failure(Exception):
 
 
 def find(name, data, *keys):
-    found = [record for record in lists[name] if all(record[key] == data.get(key) for key in ("id",) + keys)]
+    found = [record for record in lists[name] if all(record[key] == data[key] for key in ("id",) + keys)]
     if not found:
-        raise Failure(404, "Eintrag #%s gibt es nicht." % data.get("id"))
+        raise Failure(404, "Eintrag #%s gibt es nicht." % data["id"])
     return found
 
 

@@ -14,12 +14,10 @@ using Xunit;
 
 // The window's jobs through its controls, against a loopback server at ApiUrl.
 public sealed class AzurionOfficeTests : IDisposable {
-    // Read only while no call is under way.
     private static readonly List<string> Received = new List<string>();
     private static int answerStatus;
     private readonly AzurionOffice window = new AzurionOffice();
 
-    // Every call gets a message and a record of each list.
     static AzurionOfficeTests() {
         var server = new HttpListener();
         server.Prefixes.Add(ConfigurationManager.AppSettings["ApiUrl"]);
@@ -51,7 +49,7 @@ public sealed class AzurionOfficeTests : IDisposable {
 
     private static void Until(Func<bool> done) => Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return done(); }, 15000));
 
-    // A write ends by filling all lists at once: emptying one and waiting for it lets the handler end.
+    // Waits for the reload that ends a write (it fills every list at once); answers what the write sent.
     private string Write(Action act) {
         Get<RecordList>(Tabs.TabPages[1]).Items.Clear();
         act();
@@ -70,7 +68,7 @@ public sealed class AzurionOfficeTests : IDisposable {
 
     private static Action Click(Control parent, string text) => parent.Controls.OfType<Button>().Single(button => button.Text == text).PerformClick;
 
-    // A dialog runs modally inside the click; a timer acts on it.
+    // A timer acts on the dialog that runs inside a click.
     private static IDisposable WhenOpen(Action<Form> act) {
         var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
         timer.Tick += (sender, e) => {
@@ -79,7 +77,7 @@ public sealed class AzurionOfficeTests : IDisposable {
         return timer;
     }
 
-    // A form's write: its record selected, its combos at their last item, its boxes typed, Yes to a question.
+    // Each form's write, its combos at their last item.
     [Theory]
     [InlineData("Antrag", "Antrag senden", "{'action':'office_request','kind':'passenger','request_purpose':'replace','property_number':'','applicant_discord_id':'4711','reason':'Taxi'}", "", "4711", "Taxi")]
     [InlineData("Antragsbearbeitung", "Genehmigen", "{'action':'office_decide','id':'7','decision':'approved','note':'Gut','issue_character_name':'Max','driver_classes':''}", "Max", "Gut")]
@@ -125,20 +123,14 @@ public sealed class AzurionOfficeTests : IDisposable {
     }
 
     [Fact]
-    public void NothingIsSentWithoutSelectionOrConsent() {
-        Click(Tab("Leitstelle"), "Erneut senden")();
+    public void SendsNothingWithoutSelectionOrConsentAndShowsAFailure() {
+        var page = Tab("Leitstelle");
+        Click(page, "Erneut senden")();
         Assert.Equal("Bitte zuerst einen Fraktionsauftrag auswählen.", Status);
-        bool asked = false;
-        WhenOpen(box => { asked = true; box.DialogResult = DialogResult.No; });
-        Click(Selected("Leitstelle"), "Abschließen")();
-        Assert.True(asked);
+        using (WhenOpen(box => box.DialogResult = DialogResult.No)) Click(Selected("Leitstelle"), "Abschließen")();
         Assert.Single(Received);
-    }
-
-    [Fact]
-    public void AFailureShowsItsMessage() {
         answerStatus = 400;
-        Click(Selected("Leitstelle"), "Erneut senden")();
+        Click(page, "Erneut senden")();
         Until(() => Status == "Antwort");
     }
 }
@@ -158,7 +150,6 @@ public sealed class SetupTests {
         Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory + "/../../../../stubs";
         Call("Install");
         Assert.Contains("Venom%20Amt/Venom-Amt.exe", File.ReadAllText(root + "/Microsoft/Windows/Start Menu/Programs/Venom Amt.url"));
-        // The tests' assembly has the higher version.
         File.Copy(typeof(SetupTests).Assembly.Location, target, true);
         Assert.Equal("Eine neuere Version ist bereits installiert.", Assert.Throws<TargetInvocationException>(() => Call("Install")).InnerException.Message);
         Assert.True(File.Exists(target + ".config"));

@@ -9,14 +9,14 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
-/// <summary>The main window: its controls, and the calls to the office server at ApiUrl.</summary>
+/// <summary>The main window's controls and its calls to the office server.</summary>
 internal sealed partial class AzurionOffice {
     private static readonly HttpClient Http = new HttpClient();
     private readonly List<RecordList> lists = new List<RecordList>();
     private readonly Label status = new Label { Location = new Point(12, 532), Size = new Size(756, 22) };
 
     public AzurionOffice() {
-        Text = "Venom Amt"; ClientSize = new Size(780, 560); StartPosition = FormStartPosition.CenterScreen;
+        Text = "Venom Amt"; ClientSize = new Size(780, 560);
         var tabs = new TabControl { Location = new Point(0, 0), Size = new Size(780, 525) };
         Controls.Add(tabs); Controls.Add(status);
         TabPage Tab(string text) { var page = new TabPage(text); tabs.TabPages.Add(page); return page; }
@@ -76,14 +76,13 @@ internal sealed partial class AzurionOffice {
     }
 
     private async void EditDocument(Dictionary<string, object> doc) {
-        using (var dialog = new Form { Text = "Dokument #" + TextOf(doc, "id"), ClientSize = new Size(490, 300), FormBorderStyle = FormBorderStyle.FixedDialog }) {
+        using (var dialog = new Form { Text = "Dokument #" + TextOf(doc, "id"), ClientSize = new Size(490, 300) }) {
             var rpName = Labeled(dialog, "RP-Name", Box(12));
             rpName.Text = TextOf(doc, "character_name");
             var classes = TextOf(doc, "kind") == "driver" ? Labeled(dialog, "Führerscheinklassen", Classes(44, TextOf(doc, "driver_classes"))) : null;
             var reason = Labeled(dialog, "Grund", Box(152, 60));
-            var save = new Button { Location = new Point(170, 222), Size = new Size(150, 30), Text = "Speichern" };
-            save.Click += (sender, e) => SaveDocument(doc, rpName, classes, reason, save, dialog);
-            dialog.Controls.Add(save);
+            Button save = null;
+            save = Command(dialog, "Speichern", 170, 222, () => SaveDocument(doc, rpName, classes, reason, save, dialog));
             if (dialog.ShowDialog(this) == DialogResult.OK) await Reload();
         }
     }
@@ -109,10 +108,11 @@ internal sealed partial class AzurionOffice {
         return classes;
     }
 
-    private static void Command(Control parent, string text, int x, int y, Action click) {
+    private static Button Command(Control parent, string text, int x, int y, Action click) {
         var button = new Button { Location = new Point(x, y), Size = new Size(150, 30), Text = text };
         button.Click += (sender, e) => click();
         parent.Controls.Add(button);
+        return button;
     }
 
     private RecordList Records(Control parent, string source, params string[] keys) {

@@ -9,7 +9,7 @@ internal sealed class RecordList : ListView {
     public RecordList(string source, params string[] keys) {
         Source = source;
         this.keys = keys;
-        View = View.Details; FullRowSelect = true; MultiSelect = false; HideSelection = false;
+        View = View.Details; FullRowSelect = true; HideSelection = false;
         foreach (string key in keys) Columns.Add(key, 120);
     }
 
