@@ -53,8 +53,8 @@ internal sealed partial class AzurionOffice {
         centre.Controls.Add(jobDetails);
         jobs.SelectedIndexChanged += (sender, e) => ShowDispatchDetails(jobs, jobDetails);
         var next = Labeled(centre, "Nächster Status", Combo(268, "Unterwegs", "Vor Ort", "Fertig"));
-        Command(centre, "Status setzen", 480, 266, () => UpdateNextOfDispatch(jobs, next));
-        Command(centre, "Erneut senden", 170, 306, () => UpdateSelectedDispatch(jobs));
+        Command(centre, "Status setzen", 480, 266, () => SetDispatchStatus(jobs, next));
+        Command(centre, "Erneut senden", 170, 306, () => ResendSelectedDispatch(jobs));
         Command(centre, "Abschließen", 330, 306, () => CloseSelectedDispatch(jobs));
 
         var dispatch = Tab("Neuer Einsatz");

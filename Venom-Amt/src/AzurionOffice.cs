@@ -35,7 +35,7 @@ internal sealed partial class AzurionOffice : Form {
         details.Text = record == null ? "Keine Einsatzdetails ausgewählt." : "Priorität: " + TextOf(record, "priority") + " · " + TextOf(record, "instructions");
     }
 
-    private async void UpdateNextOfDispatch(RecordList grid, ComboBox next) {
+    private async void SetDispatchStatus(RecordList grid, ComboBox next) {
         var record = Selected(grid);
         if (record == null) { SetStatus("Bitte zuerst einen Einsatz auswählen."); return; }
         // The status values map by position to the items of next, so reordering the combo changes
@@ -45,7 +45,7 @@ internal sealed partial class AzurionOffice : Form {
                              "status", new[] { "unterwegs", "vor_ort", "fertig" }[next.SelectedIndex]));
     }
 
-    private async void UpdateSelectedDispatch(RecordList grid) {
+    private async void ResendSelectedDispatch(RecordList grid) {
         var record = Selected(grid);
         if (record == null) { SetStatus("Bitte zuerst einen Fraktionsauftrag auswählen."); return; }
         // Re-sending passes the record's own faction back, so the request targets the same faction
