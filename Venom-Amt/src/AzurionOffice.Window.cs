@@ -131,8 +131,6 @@ internal sealed partial class AzurionOffice {
         return data;
     }
 
-    private static Dictionary<string, object> Selected(RecordList grid) => grid.Selected;
-
     private static string SelectedClasses(CheckedListBox classes) => string.Join(",", classes.CheckedItems.Cast<object>());
 
     private void SetStatus(string text) => status.Text = text;

@@ -31,12 +31,12 @@ internal sealed partial class AzurionOffice : Form {
     }
 
     private void ShowDispatchDetails(RecordList grid, Label details) {
-        var record = Selected(grid);
+        var record = grid.Selected;
         details.Text = record == null ? "Keine Einsatzdetails ausgewählt." : "Priorität: " + TextOf(record, "priority") + " · " + TextOf(record, "instructions");
     }
 
     private async void SetDispatchStatus(RecordList grid, ComboBox next) {
-        var record = Selected(grid);
+        var record = grid.Selected;
         if (record == null) { SetStatus("Bitte zuerst einen Einsatz auswählen."); return; }
         // The status values map by position to the items of next, so reordering the combo changes
         // what is sent.
@@ -46,7 +46,7 @@ internal sealed partial class AzurionOffice : Form {
     }
 
     private async void ResendSelectedDispatch(RecordList grid) {
-        var record = Selected(grid);
+        var record = grid.Selected;
         if (record == null) { SetStatus("Bitte zuerst einen Fraktionsauftrag auswählen."); return; }
         // Re-sending passes the record's own faction back, so the request targets the same faction
         // the job already has.
@@ -54,7 +54,7 @@ internal sealed partial class AzurionOffice : Form {
     }
 
     private async void CloseSelectedDispatch(RecordList grid) {
-        var record = Selected(grid);
+        var record = grid.Selected;
         if (record == null) { SetStatus("Bitte zuerst einen Einsatz auswählen."); return; }
         string id = TextOf(record, "id");
         // Closing affects every faction, so it asks first; any answer other than Yes sends
@@ -74,7 +74,7 @@ internal sealed partial class AzurionOffice : Form {
     }
 
     private async void DecideOfficeRequest(RecordList grid, CheckedListBox classes, TextBox issueName, TextBox note, string decision) {
-        var record = Selected(grid);
+        var record = grid.Selected;
         if (record == null) { SetStatus("Bitte einen Antrag auswählen."); return; }
         await Write(FormData("office_decide", new[] {
             "id", TextOf(record, "id"), "decision", decision, "note", note.Text,
