@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Windows.Forms;
 
 internal sealed partial class AzurionOffice : Form {

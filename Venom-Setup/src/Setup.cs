@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Reflection;
 
 /// <summary>
 /// Installs Venom Amt for the current Windows user, without administrator privileges.
@@ -15,13 +14,13 @@ internal static class Setup
 {
     private static Stream Resource(string name)
     {
-        return typeof(Setup).Assembly.GetManifestResourceStream("Venom.Setup." + name)!;
+        return typeof(Setup).Assembly.GetManifestResourceStream("Venom.Setup." + name);
     }
 
     // Extracts the fixed, compile-time payload with protection against zip-path traversal.
     private static void Extract(string target)
     {
-        using (var package = Resource("payload.zip")!)
+        using (var package = Resource("payload.zip"))
         using (var archive = new ZipArchive(package, ZipArchiveMode.Read))
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
@@ -81,14 +80,14 @@ internal static class Setup
         // Verify mode shows no window. It returns 0 only when all three required entries exist,
         // and any exception, including a missing resource, yields 1.
         if (args.Contains("--verify"))
-            try { using var package = Resource("payload.zip")!; using var archive = new ZipArchive(package, ZipArchiveMode.Read); return archive.GetEntry("Venom-Amt.exe") != null && archive.GetEntry("Install-Venom.ps1") != null && archive.GetEntry("venom.ico") != null ? 0 : 1; }
+            try { using var package = Resource("payload.zip"); using var archive = new ZipArchive(package, ZipArchiveMode.Read); return archive.GetEntry("Venom-Amt.exe") != null && archive.GetEntry("Install-Venom.ps1") != null && archive.GetEntry("venom.ico") != null ? 0 : 1; }
             catch { return 1; }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         using var setup = new Form { Text = "Venom Amt installieren", StartPosition = FormStartPosition.CenterScreen, ClientSize = new Size(560, 320), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = Color.FromArgb(246, 245, 247), Font = new Font("Segoe UI", 10) };
-        using var icon = Resource("venom.ico")!;
+        using var icon = Resource("venom.ico");
         using var iconImage = new Icon(icon);
-        using var logo = Resource("logo.png")!;
+        using var logo = Resource("logo.png");
         using var image = Image.FromStream(logo);
         // The icon and logo streams stay open for the form's lifetime, because Icon and Image read
         // from them.
